@@ -366,7 +366,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 			var fileExtension = customParameter.Fileinformation.Extension;
 			var contentRef = customParameter.ContentReferenceFile;
       var tempPathFile = string.Empty;
-      subFolderName = subFolderName.Replace(_pathFolder,"").Replace("\\", "/");
+      subFolderName = subFolderName.Replace(_pathFolder,"").Replace("\\", "/").TrimStart('/');
       if (string.IsNullOrEmpty(subFolderName))
       {
         tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}", fileName.Substring(0, 1).ToString().ToUpper(), fileName) : string.Format("{0}", fileName);
