@@ -146,6 +146,11 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 		#region Button Event
 		protected void BtnStartUpload_Click(object sender, EventArgs e)
 		{
+			LblError.Text = "";
+			LblWarning.Text = "";
+			LblResult.Text = "";
+			LabelFileErrors.Visible = true;
+			LabelWarningList.Visible = true;
 			if (!string.IsNullOrEmpty(TxtPathUpload.Text)
                 && Directory.Exists(TxtPathUpload.Text)
                 && Directory.Exists(_pathBackUp))
@@ -160,8 +165,6 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
         }
 
         _fileProcess = new List<CustomParameter>();
-        LblError.Text = "";
-        LblResult.Text = "";
         _contentRepositoryUploader = ServiceLocator.Current.GetInstance<IContentRepository>();
         _contentTypeRepositoryUploader = ServiceLocator.Current.GetInstance<IContentTypeRepository>();
         _mediaDataResolverUploader = ServiceLocator.Current.GetInstance<ContentMediaResolver>();
