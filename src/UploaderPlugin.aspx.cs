@@ -394,9 +394,9 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
               ContentReference mediaConRef = new ContentReference(mediaAssetId);
               var updateFile = this._contentRepositoryUploader.Get<MediaData>(mediaConRef).CreateWritableClone() as MediaData;
               Blob b = _blobFactoryUploader.CreateBlob(updateFile.BinaryDataContainer, fileExtension);
-              using (b.OpenWrite())
+              using (var s = new MemoryStream(arrFile))
               {
-                  b.Write(new MemoryStream(arrFile));
+                  b.Write(s);
               }
               updateFile.BinaryData = b;
               _contentRepositoryUploader.Save((IContent)updateFile, SaveAction.Publish, AccessLevel.NoAccess);

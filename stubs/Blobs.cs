@@ -15,7 +15,7 @@ namespace EPiServer.Framework.Blobs
 
 		public Stream OpenWrite()
 		{
-			return new FileStream(ID.LocalPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+			return new FileStream(ID.LocalPath, FileMode.Create, FileAccess.Write);
 		}
 
 		public void Write(Stream data)
