@@ -53,7 +53,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 		private List<Task> TaskList { get; set; }
 		private List<CustomParameter> _fileProcess { get; set; }
 		private List<DirectoryInfo> DeepDirectories { get; set; }
-		private static Dictionary<string, int> _assetsFilesInMediaLibrary = new Dictionary<string, int>();
+		private Dictionary<string, int> _assetsFilesInMediaLibrary = new Dictionary<string, int>();
 		private static readonly ILogger _log = LogManager.GetLogger();
 		private static object _lock = new object();
 		#endregion
