@@ -281,12 +281,15 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 
 	  private void AppendResult(string message)
 	  {
-  		if (!string.IsNullOrEmpty(this.LblError.Text))
+  		lock (_lock)
   		{
-  			this.LblError.Text = string.Format("{0} <br /> {1}", this.LblError.Text, message);
-  			return;
+  			if (!string.IsNullOrEmpty(this.LblError.Text))
+  			{
+  				this.LblError.Text = string.Format("{0} <br /> {1}", this.LblError.Text, message);
+  				return;
+  			}
+  			this.LblError.Text = string.Format("<br /> <br /> {0}", message);
   		}
-  		this.LblError.Text = string.Format("<br /> <br /> {0}", message);
   	}
   	private void AppendResultWarning(string message)
   	{
