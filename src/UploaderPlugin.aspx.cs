@@ -430,9 +430,10 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
               _contentRepositoryUploader.Save((IContent) mediaData, SaveAction.Publish, AccessLevel.NoAccess);
           }
 
+          Directory.CreateDirectory(Path.Combine(_pathBackUp, subFolderName));
           File.Copy(
               customParameter.Fileinformation.FullName,
-              Path.Combine(_pathBackUp, customParameter.Fileinformation.Name), true);
+              Path.Combine(_pathBackUp, subFolderName, customParameter.Fileinformation.Name), true);
           
 					if (DeleteFilesSource.Checked)
 					{

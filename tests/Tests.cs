@@ -124,7 +124,7 @@ public class Tests : MarshalByRefObject
 		File.WriteAllText(Path.Combine(Backup, "backup.txt"), "old");
 		Press(Tree("backup-source", "backup.txt", "backup-sub/backup.pdf"));
 		Check(File.ReadAllText(Path.Combine(Backup, "backup.txt")) == "backup.txt", "an existing copy is overwritten");
-		Check(File.ReadAllText(Path.Combine(Backup, "backup.pdf")) == "backup-sub/backup.pdf", "each file is copied");
+		Check(File.ReadAllText(Path.Combine(Backup, "backup-sub", "backup.pdf")) == "backup-sub/backup.pdf", "each file is copied into its sub-folder");
 	}
 
 	public void TestDeleteSources()
