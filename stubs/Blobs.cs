@@ -13,14 +13,9 @@ namespace EPiServer.Framework.Blobs
 
 		public Uri ID { get; }
 
-		public Stream OpenWrite()
-		{
-			return new FileStream(ID.LocalPath, FileMode.Create, FileAccess.Write);
-		}
-
 		public void Write(Stream data)
 		{
-			using (var stream = OpenWrite())
+			using (var stream = new FileStream(ID.LocalPath, FileMode.Create, FileAccess.Write))
 			{
 				data.CopyTo(stream);
 			}
