@@ -131,12 +131,12 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 
 		private ContentFolder GetOrCreateFolder(string folderName, ContentReference parentLink)
 		{
-			var mainFolder = ((WebFormsBase)this).ContentRepository.GetChildren<ContentFolder>(parentLink).FirstOrDefault((ContentFolder item) => item.Name == folderName);
+			var mainFolder = ContentRepository.GetChildren<ContentFolder>(parentLink).FirstOrDefault(item => item.Name == folderName);
 			if (mainFolder == null)
 			{
 				ContentFolder rootFolder = this._contentRepositoryUploader.GetDefault<ContentFolder>(parentLink);
 				rootFolder.Name = folderName;
-				this._contentRepositoryUploader.Save((IContent)rootFolder, SaveAction.Publish, AccessLevel.NoAccess);
+				this._contentRepositoryUploader.Save(rootFolder, SaveAction.Publish, AccessLevel.NoAccess);
 				return rootFolder;
 			}
 			return mainFolder;
@@ -375,11 +375,11 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
       subFolderName = subFolderName.Replace(_pathFolder,"").Replace("\\", "/").TrimStart('/');
       if (string.IsNullOrEmpty(subFolderName))
       {
-        tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}", fileName.Substring(0, 1).ToString().ToUpper(), fileName) : string.Format("{0}", fileName);
+        tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}", fileName.Substring(0, 1).ToUpper(), fileName) : string.Format("{0}", fileName);
       }
       else
       {
-        tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}/{2}", subFolderName, fileName.Substring(0, 1).ToString().ToUpper(), fileName) : string.Format("{0}/{1}", subFolderName, fileName);
+        tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}/{2}", subFolderName, fileName.Substring(0, 1).ToUpper(), fileName) : string.Format("{0}/{1}", subFolderName, fileName);
       }
 
       int mediaAssetId = 0;
@@ -402,7 +402,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
                   b.Write(s);
               }
               updateFile.BinaryData = b;
-              _contentRepositoryUploader.Save((IContent)updateFile, SaveAction.Publish, AccessLevel.NoAccess);
+              _contentRepositoryUploader.Save(updateFile, SaveAction.Publish, AccessLevel.NoAccess);
           }
           else
           {
@@ -411,7 +411,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
                   lock (_lock)
                   {
                       ContentFolder currentFolder =
-                          GetOrCreateFolder(fileName.Substring(0, 1).ToString().ToUpper(), contentRef);
+                          GetOrCreateFolder(fileName.Substring(0, 1).ToUpper(), contentRef);
                       mediaData = this._contentRepositoryUploader.GetDefault<MediaData>(currentFolder.ContentLink,
                           blobDescriptor.ID);
                   }
@@ -427,7 +427,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
                   b.Write(s);
               }
               mediaData.BinaryData = b;
-              _contentRepositoryUploader.Save((IContent) mediaData, SaveAction.Publish, AccessLevel.NoAccess);
+              _contentRepositoryUploader.Save(mediaData, SaveAction.Publish, AccessLevel.NoAccess);
           }
 
           Directory.CreateDirectory(Path.Combine(_pathBackUp, subFolderName));
