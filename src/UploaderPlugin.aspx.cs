@@ -122,7 +122,6 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
                 {
                     if (!_assetsFilesInMediaLibrary.TryGetValue(fullPath, out assetId))
                     {
-                        assetId = mediaAsset.ContentLink.ID;
                         _assetsFilesInMediaLibrary.Add(fullPath, mediaAsset.ContentLink.ID);
                     }
                 }
@@ -365,7 +364,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 		}
 		private void SaveFile(CustomParameter customParameter)
 		{
-			var mediaData = new MediaData();
+			MediaData mediaData;
 			var subFolderName = customParameter.DirectoryName;
 			var fileName = customParameter.Fileinformation.Name;
 			var arrFile = ImgToByteArray(string.Format("{0}/{1}", customParameter.Fileinformation.DirectoryName, customParameter.Fileinformation.Name));
@@ -375,7 +374,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
       subFolderName = subFolderName.Replace(_pathFolder,"").Replace("\\", "/").TrimStart('/');
       if (string.IsNullOrEmpty(subFolderName))
       {
-        tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}", fileName.Substring(0, 1).ToUpper(), fileName) : string.Format("{0}", fileName);
+        tempPathFile = _mediaAssetsInAlphaFolders ? string.Format("{0}/{1}", fileName.Substring(0, 1).ToUpper(), fileName) : fileName;
       }
       else
       {
