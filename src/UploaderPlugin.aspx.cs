@@ -51,7 +51,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 		private string _pathBackUp { get; set; }
 		private bool _mediaAssetsInAlphaFolders { get; set; }
 		private List<Task> TaskList { get; set; }
-		private List<CustomParameter> _fileProcess { get; set; }
+		private List<FileToUpload> _fileProcess { get; set; }
 		private List<DirectoryInfo> DeepDirectories { get; set; }
 		private Dictionary<string, int> _assetsFilesInMediaLibrary = new Dictionary<string, int>();
 		private static readonly ILogger _log = LogManager.GetLogger();
@@ -133,10 +133,10 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 			var mainFolder = ContentRepository.GetChildren<ContentFolder>(parentLink).FirstOrDefault(item => item.Name == folderName);
 			if (mainFolder == null)
 			{
-				ContentFolder rootFolder = this._contentRepositoryUploader.GetDefault<ContentFolder>(parentLink);
-				rootFolder.Name = folderName;
-				this._contentRepositoryUploader.Save(rootFolder, SaveAction.Publish, AccessLevel.NoAccess);
-				return rootFolder;
+				ContentFolder newFolder = this._contentRepositoryUploader.GetDefault<ContentFolder>(parentLink);
+				newFolder.Name = folderName;
+				this._contentRepositoryUploader.Save(newFolder, SaveAction.Publish, AccessLevel.NoAccess);
+				return newFolder;
 			}
 			return mainFolder;
 		}
@@ -163,7 +163,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
           _mediaAssetsInAlphaFolders = MediaAssetsInAlphaFolders.Checked;
         }
 
-        _fileProcess = new List<CustomParameter>();
+        _fileProcess = new List<FileToUpload>();
         _contentRepositoryUploader = ServiceLocator.Current.GetInstance<IContentRepository>();
         _contentTypeRepositoryUploader = ServiceLocator.Current.GetInstance<IContentTypeRepository>();
         _mediaDataResolverUploader = ServiceLocator.Current.GetInstance<ContentMediaResolver>();
@@ -194,10 +194,10 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
   				    List<Task> taskList = new List<Task>();
   				    for (int i = 0; i < ThreadNumber; i++)
   				    {
-  				        int thid = group + i;
-  				        if (thid >= totalFile)
+  				        int fileIndex = group + i;
+  				        if (fileIndex >= totalFile)
   				            break;
-  				        CustomParameter param = _fileProcess[thid];
+  				        FileToUpload param = _fileProcess[fileIndex];
   				        taskList.Add(Task.Factory.StartNew(() => SaveFile(param)));
   				        fileCont += 1;
   				    }
@@ -349,11 +349,11 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 		{
 			foreach (FileInfo fileinformation in d.GetFiles())
 			{
-				_fileProcess.Add(new CustomParameter{ DirectoryName = d.FullName, Fileinformation = fileinformation, ContentReferenceFile = _contentReference });
+				_fileProcess.Add(new FileToUpload{ DirectoryName = d.FullName, Fileinformation = fileinformation, ContentReferenceFile = _contentReference });
 			}
 		}
 
-		private byte[] ImgToByteArray(string pathFileName)
+		private byte[] FileToByteArray(string pathFileName)
 		{
 			FileStream fs = new FileStream(pathFileName, FileMode.Open, FileAccess.Read);
 			BinaryReader br = new BinaryReader(fs);
@@ -362,14 +362,14 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 			fs.Close();
             return bytes;
 		}
-		private void SaveFile(CustomParameter customParameter)
+		private void SaveFile(FileToUpload fileToUpload)
 		{
 			MediaData mediaData;
-			var subFolderName = customParameter.DirectoryName;
-			var fileName = customParameter.Fileinformation.Name;
-			var arrFile = ImgToByteArray(string.Format("{0}/{1}", customParameter.Fileinformation.DirectoryName, customParameter.Fileinformation.Name));
-			var fileExtension = customParameter.Fileinformation.Extension;
-			var contentRef = customParameter.ContentReferenceFile;
+			var subFolderName = fileToUpload.DirectoryName;
+			var fileName = fileToUpload.Fileinformation.Name;
+			var arrFile = FileToByteArray(string.Format("{0}/{1}", fileToUpload.Fileinformation.DirectoryName, fileToUpload.Fileinformation.Name));
+			var fileExtension = fileToUpload.Fileinformation.Extension;
+			var contentRef = fileToUpload.ContentReferenceFile;
       var tempPathFile = string.Empty;
       subFolderName = subFolderName.Replace(_pathFolder,"").Replace("\\", "/").TrimStart('/');
       if (string.IsNullOrEmpty(subFolderName))
@@ -387,9 +387,9 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
       if (!string.IsNullOrEmpty(fileName) && !string.IsNullOrEmpty(fileExtension))
       {
       Type type = _mediaDataResolverUploader.GetFirstMatching(fileExtension);
-      var blobDescriptor = _contentTypeRepositoryUploader.Load(type);
+      var contentType = _contentTypeRepositoryUploader.Load(type);
 
-      if (blobDescriptor != null)
+      if (contentType != null)
       {
 				if (_assetsFilesInMediaLibrary.TryGetValue(tempPathFile, out mediaAssetId))
         {
@@ -412,12 +412,12 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
                       ContentFolder currentFolder =
                           GetOrCreateFolder(fileName.Substring(0, 1).ToUpper(), contentRef);
                       mediaData = this._contentRepositoryUploader.GetDefault<MediaData>(currentFolder.ContentLink,
-                          blobDescriptor.ID);
+                          contentType.ID);
                   }
               }
               else
               {
-                  mediaData = this._contentRepositoryUploader.GetDefault<MediaData>(contentRef, blobDescriptor.ID);
+                  mediaData = this._contentRepositoryUploader.GetDefault<MediaData>(contentRef, contentType.ID);
               }
               mediaData.Name = fileName;
               Blob b = _blobFactoryUploader.CreateBlob(mediaData.BinaryDataContainer, fileExtension);
@@ -431,12 +431,12 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 
           Directory.CreateDirectory(Path.Combine(_pathBackUp, subFolderName));
           File.Copy(
-              customParameter.Fileinformation.FullName,
-              Path.Combine(_pathBackUp, subFolderName, customParameter.Fileinformation.Name), true);
+              fileToUpload.Fileinformation.FullName,
+              Path.Combine(_pathBackUp, subFolderName, fileToUpload.Fileinformation.Name), true);
           
 					if (DeleteFilesSource.Checked)
 					{
-						File.Delete(customParameter.Fileinformation.FullName);
+						File.Delete(fileToUpload.Fileinformation.FullName);
 					}
   			}
   			else
@@ -454,7 +454,7 @@ namespace Jallenor.Episerver.Addons.BulkMediaUploader.Plugins
 
 		#endregion
   }
-  class CustomParameter
+  class FileToUpload
 	{
 		public string DirectoryName { get; set; }
 		public FileInfo Fileinformation { get; set; }
